@@ -1,0 +1,4 @@
+namespace RecoverySD.Core
+{
+	public delegate void CallBackProgressBar(ProgressInfo pi);
+}

@@ -1,0 +1,11 @@
+namespace RecoverySD.Core
+{
+    class MessageBoxInfo
+    {
+        public string Text
+        {
+            get;
+            set;
+        }
+    }
+}
