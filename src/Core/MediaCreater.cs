@@ -193,7 +193,7 @@ namespace RecoverySD.Core
                 var dstdir = "";
                 switch (parts[c].Destination)
                 {
-                    case AppDestination.Install:
+                    case AppDestination.InstallDir:
                         dstdir = System.IO.Path.Combine(app.SDPath, "Install", parts[c].UUID.ToString("N"));
                         break;
 
@@ -282,7 +282,7 @@ namespace RecoverySD.Core
             greq.downloadrequestparts.Add(creq);
 
             var res = UpdateServiceProxy.DownloadUpdate(greq, Name, cbProgressBar);
-            if (res.appstatus != eApplicationStatus.Ok)
+            if (res.appstatus != ApplicationStatus.NewVersion)
             {
                 SetProgressDownloadingItem(new ProgressInfo() { Progress = 0, ProgressText = "Not Found!", Text = Name });
                 return false;

@@ -4,9 +4,9 @@ namespace RecoverySD.IO
     {
         int m_code;
 
-        public DeviceControlCode(DeviceType type, int Function, DeviceMethod method, DeviceAccess access)
+        public DeviceControlCode(DeviceType deviceType, int function, DeviceMethod deviceMethod, DeviceAccess deviceAccess)
         {
-            this.m_code = ((int)type << 16) | ((int)access << 14) | (Function << 2) | ((int)method);
+            this.m_code = ((int)deviceType << 16) | ((int)deviceAccess << 14) | (function << 2) | ((int)deviceMethod);
         }
 
         internal int Code { get { return m_code; } }

@@ -48,7 +48,7 @@ namespace RecoverySD.IO
 
         // Create a SafeFileHandle to a device at the specified directory
         static public SafeFileHandle OpenDevice(string deviceName,
-            FileAccess access, FileShare share, bool useAsync)
+            FileAccess access, FileShare share = FileShare.ReadWrite, bool useAsync = false)
         {
             SafeFileHandle device = CreateFile(deviceName, access, share,
                 IntPtr.Zero, FileMode.Open,
