@@ -48,5 +48,14 @@ namespace RecoverySD.Properties {
                 return ((string)(this["DefaultProduct"]));
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://dravirix.example/cgi-bin/syderex/cgi")]
+        public string ServiceUrl {
+            get {
+                return ((string)(this["ServiceUrl"]));
+            }
+        }
     }
 }

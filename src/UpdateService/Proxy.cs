@@ -413,14 +413,13 @@ namespace RecoverySD.UpdateService
     {
         private const string GetUpdateInfoUrl = "http://wsdl.dravirix.example/UpdateService?action=GetUpdateInfo";
         private const string DownloadUpdateUrl = "http://wsdl.dravirix.example/UpdateService?action=DownloadUpdate";
-        private const string ServiceUrl = "http://dravirix.example/cgi-bin/syderex/cgi";
         private const int BUFFER_SIZE = 1024;
 
         public static UpdateInfoResponse GetUpdateInfo(UpdateInfoRequest request)
         {
             var envelope = request.GetXml();
 
-            var webrequest = WebRequest.Create(ServiceUrl);
+            var webrequest = WebRequest.Create(Properties.Settings.Default.ServiceUrl);
             webrequest.ContentType = "application/soap+xml";
             webrequest.Method = "POST";
             byte[] reqdata = Encoding.UTF8.GetBytes(envelope);
@@ -439,7 +438,7 @@ namespace RecoverySD.UpdateService
         {
             var envelope = request.GetXml();
 
-            var webrequest = WebRequest.Create(ServiceUrl);
+            var webrequest = WebRequest.Create(Properties.Settings.Default.ServiceUrl);
             webrequest.ContentType = "application/soap+xml";
             webrequest.Method = "POST";
             byte[] reqdata = Encoding.UTF8.GetBytes(envelope);
