@@ -35,8 +35,8 @@ namespace RecoverySD.IO
         // The CharSet must match the CharSet of the corresponding PInvoke signature
         [DllImport("Kernel32", CharSet = CharSet.Unicode, ExactSpelling = true,
             SetLastError = true)]
-        private extern static bool SetFilePointer(SafeFileHandle hFile,
-            Int64 lDistanceToMove, IntPtr lpDistanceToMoveHigh, UInt32 dwMoveMethod);
+        private extern static bool SetFilePointerEx(SafeFileHandle hFile,
+            Int64 liDistanceToMove, IntPtr lpNewFilePointer, UInt32 dwMoveMethod);
 
         // The CharSet must match the CharSet of the corresponding PInvoke signature
         [DllImport("Kernel32", CharSet = CharSet.Unicode, ExactSpelling = true,
@@ -112,7 +112,7 @@ namespace RecoverySD.IO
 
         static public bool Seek(SafeFileHandle hFile, Int64 distance, MoveMethod method)
         {
-            return SetFilePointer(hFile, distance, IntPtr.Zero, (uint)method);
+            return SetFilePointerEx(hFile, distance, IntPtr.Zero, (uint)method);
         }
 
         //
