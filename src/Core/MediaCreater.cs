@@ -89,7 +89,7 @@ namespace RecoverySD.Core
             var result = Do();
             if (result)
             {
-                SetView(eViewState.eCreatingSuccessfull);
+                SetUIView(eViewState.eCreatingSuccessfull);
             }
             return result;
         }
@@ -150,7 +150,7 @@ namespace RecoverySD.Core
                     {
                         for (var d = 0; d < preinstalls.Count(); d++)
                         {
-                            progress += MID_PART / parts.Count() / parts[c].PreInstall.Count() / preinstalls.Count();
+                            progress += MID_PART / parts.Count() / preinstalls.Count();
 
                             try
                             {
@@ -159,10 +159,12 @@ namespace RecoverySD.Core
                             catch (Exception err)
                             {
                                 SetProgressPreparing(new ProgressInfo() { Progress = progress, ProgressText = "Failed :: " + err.ToString(), Text = "2. Preparing Data..." });
+                                System.IO.Directory.SetCurrentDirectory(current_dir);
+                                SetUIView(eViewState.eCreating_PreparingFailed);
                                 return false;
                             }
 
-                            SetProgressPreparing(new ProgressInfo() { Progress = progress, ProgressText = ((float)(c + 1f) / (float)parts.Count() / (float)parts[c].PreInstall.Count() / (float)preinstalls.Count()).ToString("P"), Text = "2. Preparing Data..." });
+                            SetProgressPreparing(new ProgressInfo() { Progress = progress, ProgressText = ((float)(c + 1f) / (float)parts.Count() / (float)preinstalls.Count()).ToString("P"), Text = "2. Preparing Data..." });
                         }
                     }
                     else
@@ -258,7 +260,7 @@ namespace RecoverySD.Core
             install_doc.Save(System.IO.Path.Combine(app.SDPath, "install.xml"));
 
             SetUIView(eViewState.eCreatingSuccessfull);
-            return false;
+            return true;
         }
 
         private bool DownloadPart(Guid partid, string Name, CallBackProgressBar cbProgressBar)
@@ -300,6 +302,7 @@ namespace RecoverySD.Core
                 if (f.md5 != sb.ToString())
                 {
                     ShowMessageBox(new MessageBoxInfo() { Text = "MD5 mismatch!" });
+                    return false;
                 }
                 else
                 {
@@ -307,6 +310,7 @@ namespace RecoverySD.Core
                     if (target == null)
                     {
                         ShowMessageBox(new MessageBoxInfo() { Text = "Invalid file name: " + f.name });
+                        return false;
                     }
                     else
                     {
