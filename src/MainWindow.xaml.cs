@@ -30,6 +30,10 @@ namespace RecoverySD
 
         eViewState _ViewState = eViewState.eSelectProduct;
         /// <summary>
+        /// The running card creation; the summary panels do not step back while it runs.
+        /// </summary>
+        Task _Creation;
+        /// <summary>
         /// Start as empty objects so the summary panels have a DataContext to bind to before
         /// anything is picked; the selection handlers replace them and rebind.
         /// </summary>
@@ -657,7 +661,7 @@ namespace RecoverySD
 
             // The task is started and not awaited, so the UI stays responsive. From here on the
             // creator drives the view through SetView.
-            Task.Run(() =>
+            _Creation = Task.Run(() =>
             {
                 Creater.DoAsync();
             });
@@ -688,11 +692,12 @@ namespace RecoverySD
         }
 
         /// <summary>
-        /// Clicking a chosen summary steps back to that step. Later choices are cleared as well,
-        /// because they depend on the earlier one.
+        /// Clicking a chosen summary steps back to that step, but not while a card is being created.
+        /// Later choices are cleared as well, because they depend on the earlier one.
         /// </summary>
         private void spSelectedProduct_PreviewMouseUp(object sender, MouseButtonEventArgs e)
         {
+            if (_Creation != null && !_Creation.IsCompleted) return;
             lbProducts.SelectedItem = null;
             lbBranches.SelectedItem = null;
             lbMedia.SelectedItem = null;
@@ -719,6 +724,7 @@ namespace RecoverySD
 
         private void spSelectedBranch_PreviewMouseUp(object sender, MouseButtonEventArgs e)
         {
+            if (_Creation != null && !_Creation.IsCompleted) return;
             lbBranches.SelectedItem = null;
             lbMedia.SelectedItem = null;
             SetView(eViewState.eSelectBranch);
@@ -742,6 +748,7 @@ namespace RecoverySD
         /// </summary>
         private void spSelectedMedia_PreviewMouseUp(object sender, MouseButtonEventArgs e)
         {
+            if (_Creation != null && !_Creation.IsCompleted) return;
             lbMedia.SelectedItem = null;
             SetView(eViewState.eSelectMedia);
         }
