@@ -425,10 +425,11 @@ namespace RecoverySD.UpdateService
             byte[] reqdata = Encoding.UTF8.GetBytes(envelope);
             webrequest.ContentLength = reqdata.Length;
             webrequest.Headers["soapAction"] = GetUpdateInfoUrl;
-            var reqstream = webrequest.GetRequestStream();
-            reqstream.Write(reqdata, 0, reqdata.Length);
+            using (var reqstream = webrequest.GetRequestStream())
+                reqstream.Write(reqdata, 0, reqdata.Length);
 
-            var resp = webrequest.GetResponse().GetResponseStream();
+            using var response = webrequest.GetResponse();
+            using var resp = response.GetResponseStream();
             var xml = new StreamReader(resp).ReadToEnd();
 
             return new UpdateInfoResponse(xml);
@@ -444,20 +445,26 @@ namespace RecoverySD.UpdateService
             byte[] reqdata = Encoding.UTF8.GetBytes(envelope);
             webrequest.ContentLength = reqdata.Length;
             webrequest.Headers["soapAction"] = DownloadUpdateUrl;
-            var reqstream = webrequest.GetRequestStream();
-            reqstream.Write(reqdata, 0, reqdata.Length);
+            using (var reqstream = webrequest.GetRequestStream())
+                reqstream.Write(reqdata, 0, reqdata.Length);
 
             // handling response
             /// <URL:http://support.microsoft.com/default.aspx?scid=kb;en-us;Q321686>
 
             /// Create response stream
-            var resp = webrequest.GetResponse();
-            var resps = resp.GetResponseStream();
+            using var resp = webrequest.GetResponse();
+            using var resps = resp.GetResponseStream();
 
             /// progress report
 
-            // download buffer
-            var bfr = new byte[resp.ContentLength];
+            // download buffer; an answer without a content length (chunked) is read whole here
+            var bfr = new byte[Math.Max(resp.ContentLength, 0)];
+            if (resp.ContentLength < 0)
+            {
+                var whole = new MemoryStream();
+                resps.CopyTo(whole);
+                bfr = whole.ToArray();
+            }
 
             // read sustainer
             var read_sum = 0;

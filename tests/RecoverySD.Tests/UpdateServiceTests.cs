@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using RecoverySD.Core;
@@ -23,14 +24,23 @@ namespace RecoverySD.Tests
         readonly string data = Directory.CreateTempSubdirectory("updateserver").FullName;
         readonly UpdateServer.Server server;
 
+        readonly string url;
+
         public UpdateServiceTests()
+        {
+            var port = FreePort();
+            server = new UpdateServer.Server("http://127.0.0.1:" + port + "/", data);
+            url = "http://127.0.0.1:" + port + "/cgi-bin/syderex/cgi";
+            Properties.Settings.Default["ServiceUrl"] = url;
+        }
+
+        static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             var port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            server = new UpdateServer.Server("http://127.0.0.1:" + port + "/", data);
-            Properties.Settings.Default["ServiceUrl"] = "http://127.0.0.1:" + port + "/cgi-bin/syderex/cgi";
+            return port;
         }
 
         public void Dispose()
@@ -75,6 +85,36 @@ namespace RecoverySD.Tests
             // As MediaCreater.DownloadPart checks each file.
             Assert.All(res.files, f => Assert.Equal(Convert.ToHexStringLower(MD5.HashData(f.file)), f.md5));
             Assert.Equal(100, progress.Last());
+        }
+
+        [Fact]
+        public void DownloadUpdateReadsAnAnswerSentInChunksWithoutContentLength()
+        {
+            var notes = new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 };
+            Put("1.10.0.2", "notes.txt", notes);
+            // A relay that passes the stand-in's answer on chunked, as a server may send it.
+            var prefix = "http://127.0.0.1:" + FreePort() + "/";
+            using var relay = new HttpListener();
+            relay.Prefixes.Add(prefix);
+            relay.Start();
+            var relayed = System.Threading.Tasks.Task.Run(() =>
+            {
+                var context = relay.GetContext();
+                var forward = new HttpRequestMessage(HttpMethod.Post, url) { Content = new StreamContent(context.Request.InputStream) };
+                forward.Headers.Add("soapAction", context.Request.Headers["soapAction"]);
+                using var answer = new HttpClient().Send(forward);
+                context.Response.SendChunked = true;
+                context.Response.ContentType = answer.Content.Headers.ContentType.ToString();
+                answer.Content.ReadAsStream().CopyTo(context.Response.OutputStream);
+                context.Response.Close();
+            });
+            Properties.Settings.Default["ServiceUrl"] = prefix;
+
+            var res = Download(Known, pi => { });
+
+            relayed.Wait();
+            Assert.Equal(ApplicationStatus.NewVersion, res.appstatus);
+            Assert.Equal(notes, res.files.Single().file);
         }
 
         [Fact]
