@@ -36,11 +36,15 @@ namespace RecoverySD.Actions
 
 			ManagementObjectSearcher searcher = new ManagementObjectSearcher("select * from Win32_Volume WHERE DriveLetter = '" + driveLetter + "'");
 
+			// Format answers 0 on success; no matching volume is a failure too
+			var formatted = false;
 			foreach (ManagementObject vi in searcher.Get())
 			{
-				vi.InvokeMethod("Format", new object[] { format, quickFormat, clusterSize, label, enableCompression });
+				if (Convert.ToUInt32(vi.InvokeMethod("Format", new object[] { format, quickFormat, clusterSize, label, enableCompression })) != 0)
+					return false;
+				formatted = true;
 			}
-			return true;
+			return formatted;
 		}
 		static bool IsAdministrator()
 		{
@@ -65,13 +69,13 @@ namespace RecoverySD.Actions
 				deviceAccess: DeviceAccess.Any
 			);
 
-			var handle = DeviceIO.OpenDevice("\\\\.\\" + drive, FileAccess.ReadWrite, FileShare.ReadWrite);
+			using var handle = DeviceIO.OpenDevice("\\\\.\\" + drive, FileAccess.ReadWrite, FileShare.ReadWrite);
 			return DeviceIO.GetObject<STORAGE_DEVICE_NUMBER>(handle, IOCTL_STORAGE_GET_DEVICE_NUMBER).DeviceNumber;
 		}
 
 		static void MakeActive(UInt32 drivenum)
 		{
-			var handle = DeviceIO.OpenDevice("\\\\.\\PhysicalDrive" + drivenum.ToString(), FileAccess.ReadWrite);
+			using var handle = DeviceIO.OpenDevice("\\\\.\\PhysicalDrive" + drivenum.ToString(), FileAccess.ReadWrite);
 
 			var bmr = DeviceIO.Read(handle, 512);
 			if (bmr == null)
