@@ -15,12 +15,12 @@ namespace RecoverySD.Actions
 		{
 			App app = Application.Current as App;
 
-			uint num = GetDriveNumber(app.SDPath);
+			uint drivenum = GetDriveNumber(app.SDPath);
 
 			if (!FormatDrive(app.SDPath))
 				throw new Exception("Start formating failed.");
 
-			MakeActive(num);
+			MakeActive(drivenum);
 		}
 
 		static bool FormatDrive(string driveLetter)
@@ -77,16 +77,16 @@ namespace RecoverySD.Actions
 		{
 			using var handle = DeviceIO.OpenDevice("\\\\.\\PhysicalDrive" + drivenum.ToString(), FileAccess.ReadWrite);
 
-			var bmr = DeviceIO.Read(handle, 512);
-			if (bmr == null)
+			var mbr = DeviceIO.Read(handle, 512);
+			if (mbr == null)
 				throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
 
-			if (bmr[0x1BE] != 0x80)
+			if (mbr[0x1BE] != 0x80)
 			{
-				bmr[0x1BE] = 0x80;
+				mbr[0x1BE] = 0x80;
 
 				DeviceIO.Seek(handle, 0, MoveMethod.FileBegin);
-				DeviceIO.Write(handle, bmr);
+				DeviceIO.Write(handle, mbr);
 			}
 		}
 	}
