@@ -107,7 +107,7 @@ namespace RecoverySD.Core
             app.Mode = branch.Mode;
 
             double progress = 0;
-            SetProgressDownloading(new ProgressInfo() { Progress = progress, ProgressText = ((float)0).ToString("P"), Text = "1. Downloading Latest Data..." });
+            SetProgressDownloading(new ProgressInfo() { Progress = progress, ProgressText = 0f.ToString("P"), Text = "1. Downloading Latest Data..." });
             SetUIView(eViewState.eCreating_Downloading);
 
             #region Downloads
@@ -132,7 +132,7 @@ namespace RecoverySD.Core
 
             #region Preparing
             const double MID_PART = 20;
-            SetProgressPreparing(new ProgressInfo() { Progress = progress, ProgressText = ((float)0).ToString("P"), Text = "2. Preparing Data..." });
+            SetProgressPreparing(new ProgressInfo() { Progress = progress, ProgressText = 0f.ToString("P"), Text = "2. Preparing Data..." });
             SetUIView(eViewState.eCreating_Preparing);
 
             var install_doc = new XDocument(new XElement("Install"));
@@ -164,13 +164,13 @@ namespace RecoverySD.Core
                                 return false;
                             }
 
-                            SetProgressPreparing(new ProgressInfo() { Progress = progress, ProgressText = ((float)(c + 1f) / (float)parts.Count() / (float)preinstalls.Count()).ToString("P"), Text = "2. Preparing Data..." });
+                            SetProgressPreparing(new ProgressInfo() { Progress = progress, ProgressText = ((c + 1f) / parts.Count() / preinstalls.Count()).ToString("P"), Text = "2. Preparing Data..." });
                         }
                     }
                     else
                     {
                         progress += MID_PART / parts.Count() / parts[c].PreInstall.Count();
-                        SetProgressPreparing(new ProgressInfo() { Progress = progress, ProgressText = ((float)((float)(c + 1f) / (float)parts.Count() / (float)parts[c].PreInstall.Count())).ToString("P"), Text = "2. Preparing Data..." });
+                        SetProgressPreparing(new ProgressInfo() { Progress = progress, ProgressText = ((c + 1f) / parts.Count() / parts[c].PreInstall.Count()).ToString("P"), Text = "2. Preparing Data..." });
                     }
 
                     System.IO.Directory.SetCurrentDirectory(current_dir);
@@ -178,7 +178,7 @@ namespace RecoverySD.Core
                 else
                 {
                     progress += MID_PART / parts.Count();
-                    SetProgressPreparing(new ProgressInfo() { Progress = progress, ProgressText = ((float)((float)(c + 1f) / (float)parts.Count())).ToString("P"), Text = "2. Preparing Data..." });
+                    SetProgressPreparing(new ProgressInfo() { Progress = progress, ProgressText = ((c + 1f) / parts.Count()).ToString("P"), Text = "2. Preparing Data..." });
                 }
             }
             SetProgressPreparing(new ProgressInfo() { Progress = progress, ProgressText = "Done", Text = "2. Preparing Data..." });
@@ -186,7 +186,7 @@ namespace RecoverySD.Core
 
             #region FilesCopying
             const double BOTTOM_PART = 30;
-            SetProgressCopying(new ProgressInfo() { Progress = progress, ProgressText = ((float)0).ToString("P"), Text = "3. Copying files to microSD..." });
+            SetProgressCopying(new ProgressInfo() { Progress = progress, ProgressText = 0f.ToString("P"), Text = "3. Copying files to microSD..." });
             SetUIView(eViewState.eCreating_Copying);
             for (var c = 0; c < parts.Count(); c++)
             {
@@ -249,7 +249,7 @@ namespace RecoverySD.Core
                     }
 
                     progress += BOTTOM_PART / parts.Count();
-                    SetProgressCopying(new ProgressInfo() { Progress = progress, ProgressText = ((float)((float)(c + 1f) / (float)parts.Count())).ToString("P"), Text = "3. Copying files to microSD..." });
+                    SetProgressCopying(new ProgressInfo() { Progress = progress, ProgressText = ((c + 1f) / parts.Count()).ToString("P"), Text = "3. Copying files to microSD..." });
                 }
 
             }
