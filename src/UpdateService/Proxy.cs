@@ -20,7 +20,6 @@ namespace RecoverySD.UpdateService
             var request = new XDocument();
 
             XNamespace ns_soap = "http://schemas.xmlsoap.org/soap/envelope/";
-            XNamespace ns_service = "http://dravirix.example/services/UpdateService";
             XNamespace ns_s = "http://xml.dravirix.example/schemas/soap/UpdateService";
 
             var root = new XElement(ns_soap + "Envelope",
@@ -167,7 +166,6 @@ namespace RecoverySD.UpdateService
             var request = new XDocument();
 
             XNamespace ns_soap = "http://schemas.xmlsoap.org/soap/envelope/";
-            XNamespace ns_service = "http://dravirix.example/services/UpdateService";
             XNamespace ns_s = "http://xml.dravirix.example/schemas/soap/UpdateService";
 
             var root = new XElement(ns_soap + "Envelope",
@@ -471,11 +469,11 @@ namespace RecoverySD.UpdateService
             // new iteration size
             int read_size;
             // content length
-            var read_size_one = bfr.Length;
+            var content_length = bfr.Length;
 
-            while (read_sum < read_size_one)
+            while (read_sum < content_length)
             {
-                read_size = read_size_one - read_sum;
+                read_size = content_length - read_sum;
 
                 // if more than the buffer size
                 if (read_size > BUFFER_SIZE) read_size = BUFFER_SIZE;
@@ -487,9 +485,9 @@ namespace RecoverySD.UpdateService
                 read_sum += read;
 
                 // progress counter  
-                if (read_size_one > 0)
+                if (content_length > 0)
                 {
-                    double prog = ((float)read_sum * 100 / (float)read_size_one);
+                    double prog = (float)read_sum * 100 / content_length;
 
                     callback.Invoke(new ProgressInfo
                     {
