@@ -31,9 +31,9 @@ namespace RecoverySD.Actions
 
             if (first != null)
             {
-                var zetif = files.FirstOrDefault(x => Path.GetFileName(x).ToLower() == first.ToLower());
-                if (zetif != null)
-                    CopyFileToDir(zetif, dstdir);
+                var firstfile = files.FirstOrDefault(x => Path.GetFileName(x).ToLower() == first.ToLower());
+                if (firstfile != null)
+                    CopyFileToDir(firstfile, dstdir);
             }
 
             foreach (var file in files)
